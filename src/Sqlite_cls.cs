@@ -357,7 +357,8 @@ namespace NorleLor
             long result = 0;
             try
             {
-                SqliteCmd = new SqliteCommand(strQuery, objSqliteConn);
+                SqliteCmd = objSqliteConn.CreateCommand();
+                SqliteCmd.CommandText = strQuery;
                 SqliteCmd.CommandTimeout = 0;
                 if (sqlParams != null && sqlParams.Length > 0)
                 {
@@ -397,7 +398,8 @@ namespace NorleLor
             SqliteCommand SqliteCmd = new SqliteCommand();
             try
             {
-                SqliteCmd = new SqliteCommand(strQuery, objSqliteConn);
+                SqliteCmd = objSqliteConn.CreateCommand();
+                SqliteCmd.CommandText = strQuery;
                 SqliteCmd.CommandTimeout = 0;
                 if (sqlParams != null && sqlParams.Length > 0)
                 {
