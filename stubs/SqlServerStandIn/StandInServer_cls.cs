@@ -296,7 +296,7 @@ namespace SqlServerStandIn
                 }
                 WriteDone(w, 0xFE, 0, 0);
             }
-            catch (Exception ex) when (ex is SqliteException || ex is NotSupportedException)
+            catch (Exception ex)
             {
                 WriteError(w, 50000, ex.Message);
                 WriteDone(w, 0xFE, 0x02, 0);
@@ -337,7 +337,7 @@ namespace SqlServerStandIn
                 });
                 WriteDone(w, 0xFD, 0, 0);
             }
-            catch (Exception ex) when (ex is SqliteException || ex is NotSupportedException)
+            catch (Exception ex)
             {
                 WriteError(w, 50000, ex.Message);
                 WriteDone(w, 0xFD, 0x02, 0);
