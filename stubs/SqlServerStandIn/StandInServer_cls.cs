@@ -157,11 +157,12 @@ namespace SqlServerStandIn
         {
             // Offsets and lengths in characters, from the start of LOGIN7: user name at 40, password at 44.
             string strLoginUser = Encoding.Unicode.GetString(arrLogin, BitConverter.ToUInt16(arrLogin, 40), BitConverter.ToUInt16(arrLogin, 42) * 2);
+            int intPasswordOffset = BitConverter.ToUInt16(arrLogin, 44);
             byte[] arrPassword = new byte[BitConverter.ToUInt16(arrLogin, 46) * 2];
             for (int i = 0; i < arrPassword.Length; i++)
             {
                 // The client swapped the nibbles, then XORed with 0xA5; undo in reverse order.
-                int intByte = arrLogin[BitConverter.ToUInt16(arrLogin, 44) + i] ^ 0xA5;
+                int intByte = arrLogin[intPasswordOffset + i] ^ 0xA5;
                 arrPassword[i] = (byte)((intByte << 4) | (intByte >> 4));
             }
 
@@ -255,8 +256,6 @@ namespace SqlServerStandIn
                             for (int i = 0; i < arrTypes.Length; i++)
                             {
                                 arrTypes[i] = objRdr.GetFieldType(i) == typeof(long) ? (byte)0x26 : (byte)0xE7;
-                                w.Write(0u);
-                                w.Write((ushort)0x01);
                                 WriteTypeInfo(w, arrTypes[i], arrTypes[i] == 0x26 ? 8 : 8000);
                                 WriteBVarChar(w, objRdr.GetName(i));
                             }
@@ -267,8 +266,9 @@ namespace SqlServerStandIn
                                 w.Write((byte)0xD1);
                                 for (int i = 0; i < arrTypes.Length; i++)
                                 {
-                                    WriteValue(w, arrTypes[i], 8, objRdr.GetValue(i));
-                                    dicLastRow[objRdr.GetName(i)] = objRdr.GetValue(i);
+                                    object objValue = objRdr.GetValue(i);
+                                    WriteValue(w, arrTypes[i], 8, objValue);
+                                    dicLastRow[objRdr.GetName(i)] = objValue;
                                 }
                                 lngRows++;
                             }
@@ -288,8 +288,6 @@ namespace SqlServerStandIn
                         w.Write((ushort)i);
                         WriteBVarChar(w, objParam.strName);
                         w.Write((byte)0x01);
-                        w.Write(0u);
-                        w.Write((ushort)0x01);
                         WriteTypeInfo(w, objParam.bytType, objParam.intMaxLen);
                         WriteValue(w, objParam.bytType, objParam.intMaxLen, objValue ?? DBNull.Value);
                     }
@@ -387,8 +385,11 @@ namespace SqlServerStandIn
             });
         }
 
+        // UserType 0 and Flags "nullable", then the type: int/bigint (0x26) or nvarchar (0xE7).
         private static void WriteTypeInfo(BinaryWriter w, byte bytType, int intMaxLen)
         {
+            w.Write(0u);
+            w.Write((ushort)0x01);
             w.Write(bytType);
             if (bytType == 0x26)
             {
