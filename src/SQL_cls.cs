@@ -143,7 +143,11 @@ namespace NorleLor
             }
         }
 
-        public static DataTable SQL_Excute_SP(SqlConnectionStringBuilder connectionStringBuilder_SQL, string strStoredProc, SqlParameter[] sqlParams, out Exception exception, SqlConnection SQLConn = null, int CommandTimeout = 0)
+        /// <summary>
+        /// A caller-supplied connection is used instead of a new one, with its transaction passed as
+        /// SQLTrans when it has one.
+        /// </summary>
+        public static DataTable SQL_Excute_SP(SqlConnectionStringBuilder connectionStringBuilder_SQL, string strStoredProc, SqlParameter[] sqlParams, out Exception exception, SqlConnection SQLConn = null, int CommandTimeout = 0, SqlTransaction SQLTrans = null)
         {
             DataTable objDT = null;
             SqlDataAdapter objSqlDA = null;
@@ -152,10 +156,11 @@ namespace NorleLor
                 using (SqlConnection SqlCon = new SqlConnection(connectionStringBuilder_SQL.ConnectionString))
                 {
                     // The connection is not opened here; Fill opens a closed connection and closes
-                    // it again.
-                    objSqlDA = new SqlDataAdapter(strStoredProc, SqlCon);
+                    // it again, and leaves an open one open.
+                    objSqlDA = new SqlDataAdapter(strStoredProc, SQLConn ?? SqlCon);
                     objSqlDA.SelectCommand.CommandType = CommandType.StoredProcedure;
                     objSqlDA.SelectCommand.CommandTimeout = CommandTimeout;
+                    objSqlDA.SelectCommand.Transaction = SQLTrans;
 
                     if (sqlParams != null)
                     {
@@ -242,10 +247,10 @@ namespace NorleLor
 
         /// <summary>
         /// Returns the values of the Output parameters as strings, in parameter order, or null with
-        /// an exception. A caller-supplied connection is used as is and left open; otherwise one is
-        /// opened and closed here.
+        /// an exception. A caller-supplied connection is used as is and left open, with its
+        /// transaction passed as SQLTrans when it has one; otherwise one is opened and closed here.
         /// </summary>
-        public static string[] SQL_Excute_SP_OutPara(SqlConnectionStringBuilder connectionStringBuilder_SQL, string strStoredProc, SqlParameter[] sqlParams, out Exception exception, SqlConnection SQLConn = null, int CommandTimeout = 0)
+        public static string[] SQL_Excute_SP_OutPara(SqlConnectionStringBuilder connectionStringBuilder_SQL, string strStoredProc, SqlParameter[] sqlParams, out Exception exception, SqlConnection SQLConn = null, int CommandTimeout = 0, SqlTransaction SQLTrans = null)
         {
             SqlConnection SqlCon = null;
             int paramCount = 0;
@@ -271,6 +276,7 @@ namespace NorleLor
                 objSqlDA.SelectCommand.CommandType = CommandType.StoredProcedure;
                 objSqlDA.SelectCommand.CommandTimeout = CommandTimeout;
                 SqlCmdStoreProc = objSqlDA.SelectCommand;
+                SqlCmdStoreProc.Transaction = SQLTrans;
 
                 paramIndex = 0;
 

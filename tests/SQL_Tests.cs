@@ -158,11 +158,11 @@ namespace NorleLor.Tests
                 SQL_cls.SQL_BeginTrans(Builder(), out objConn, out objTrans, out exception);
                 Assert.Null(exception);
 
-                using (SqlCommand objCmd = new SqlCommand("dbo.AddItem", objConn, objTrans) { CommandType = CommandType.StoredProcedure })
-                {
-                    objCmd.Parameters.AddRange(AddItemParams(strName, strTransType == "C" ? 1 : 2));
-                    objCmd.ExecuteNonQuery();
-                }
+                string[] arrOut = SQL_cls.SQL_Excute_SP_OutPara(Builder(), "dbo.AddItem", AddItemParams(strName, strTransType == "C" ? 1 : 2), out exception, objConn, SQLTrans: objTrans);
+                Assert.Null(exception);
+                // Run on the caller's connection, the procedure sees the row not yet committed.
+                DataTable objInTrans = SQL_cls.SQL_Excute_SP(Builder(), "dbo.GetItems", new[] { new SqlParameter("@name", strName) }, out exception, objConn, SQLTrans: objTrans);
+                Assert.Equal(arrOut[0], objInTrans.Rows[objInTrans.Rows.Count - 1]["id"].ToString());
 
                 SQL_cls.SQL_Commit_Rollback_Trans(objConn, objTrans, strTransType, out exception);
                 Assert.Null(exception);
