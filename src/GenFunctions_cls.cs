@@ -168,7 +168,7 @@ namespace NorleLor
                 string strDATE = string.Empty;
                 string strTime = string.Empty;
                 string strResult = string.Empty;
-                string strSpliter = string.Empty;
+                string strSpliter = "-";
 
                 if ((strValue == null))
                 {
@@ -178,8 +178,8 @@ namespace NorleLor
                 DateTime zdtmCValue = System.Convert.ToDateTime(strValue);
 
                 // Later checks override earlier ones, so a format containing both "/" and " " uses
-                // a space. The separator only shapes the intermediate text, which is parsed again
-                // below.
+                // a space, and a format with none of them keeps "-". The separator only shapes the
+                // intermediate text, which is parsed again below.
                 if (strDateFormat.ToString().Contains("/"))
                 {
                     strSpliter = "/";

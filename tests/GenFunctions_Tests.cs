@@ -60,6 +60,8 @@ namespace NorleLor.Tests
             Assert.Equal("07/03/2024", GenFunctions_cls.FormatDateTime(dtmSample, "dd/MM/yyyy", "DT"));
             Assert.Equal("07.03.2024 14:05", GenFunctions_cls.FormatDateTime(dtmSample, "dd.MM.yyyy HH:mm"));
             Assert.Equal("2024-03-07 14:05:09", GenFunctions_cls.FormatDateTime(dtmSample, "yyyy-MM-dd HH:mm:ss", "DTS"));
+            Assert.Equal("20240307", GenFunctions_cls.FormatDateTime(dtmSample, "yyyyMMdd", "DT"));
+            Assert.Equal("20240307140509", GenFunctions_cls.FormatDateTime(dtmSample, "yyyyMMddHHmmss"));
         }
 
         [Fact]
