@@ -1,9 +1,7 @@
 using System;
 using System.Text;
-using System.Globalization;
 using System.Reflection;
 using System.IO;
-using NorleLor;
 
 namespace NorleLor
 {

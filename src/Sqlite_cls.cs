@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
 
 namespace NorleLor
