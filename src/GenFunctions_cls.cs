@@ -73,12 +73,12 @@ namespace NorleLor
         {
             string strDate = null;
 
-            if ((strValue != null))
+            if (strValue != null)
             {
                 strDate = strValue.ToString();
             }
 
-            if ((strValue != null))
+            if (strValue != null)
             {
                 System.DateTime zdtmCValue = default(System.DateTime);
 
@@ -103,12 +103,12 @@ namespace NorleLor
         {
             string strDate = null;
 
-            if ((strValue != null))
+            if (strValue != null)
             {
                 strDate = strValue.ToString();
             }
 
-            if ((strValue != null))
+            if (strValue != null)
             {
                 System.DateTime zdtmCValue = default(System.DateTime);
                 try
@@ -132,12 +132,12 @@ namespace NorleLor
         {
             string strDate = null;
 
-            if ((strValue != null))
+            if (strValue != null)
             {
                 strDate = strValue.ToString();
             }
 
-            if ((strValue != null))
+            if (strValue != null)
             {
                 System.DateTime zdtmCValue = default(System.DateTime);
 
@@ -168,7 +168,7 @@ namespace NorleLor
                 string strResult = string.Empty;
                 string strSpliter = "-";
 
-                if ((strValue == null))
+                if (strValue == null)
                 {
                     return null;
                 }
@@ -178,29 +178,29 @@ namespace NorleLor
                 // Later checks override earlier ones, so a format containing both "/" and " " uses
                 // a space, and a format with none of them keeps "-". The separator only shapes the
                 // intermediate text, which is parsed again below.
-                if (strDateFormat.ToString().Contains("/"))
+                if (strDateFormat.Contains("/"))
                 {
                     strSpliter = "/";
                 }
-                if (strDateFormat.ToString().Contains("-"))
+                if (strDateFormat.Contains("-"))
                 {
                     strSpliter = "-";
                 }
-                if (strDateFormat.ToString().Contains("."))
+                if (strDateFormat.Contains("."))
                 {
                     strSpliter = ".";
                 }
-                if (strDateFormat.ToString().Contains(" "))
+                if (strDateFormat.Contains(" "))
                 {
                     strSpliter = " ";
                 }
 
-                if (strType == "DT" | (strType == "DTT" | strType == "DTS"))
+                if (strType == "DT" || strType == "DTT" || strType == "DTS")
                 {
                     strDATE = zdtmCValue.Year + strSpliter + MakeString(zdtmCValue.Month.ToString(), 2) + strSpliter + MakeString(zdtmCValue.Day.ToString(), 2);
                 }
 
-                if (strType == "TT" | (strType == "DTT" | strType == "DTS"))
+                if (strType == "TT" || strType == "DTT" || strType == "DTS")
                 {
                     strTime = MakeString(zdtmCValue.Hour.ToString(), 2) + ":" + MakeString(zdtmCValue.Minute.ToString(), 2) + ":" + MakeString(zdtmCValue.Second.ToString(), 2);
                 }
@@ -277,7 +277,7 @@ namespace NorleLor
                 {
                     // Reached for "DTS" and for any unrecognised strType. In the second case both
                     // parts are empty, so parsing " " throws and the catch returns the input text.
-                    strResult = System.Convert.ToDateTime(strDATE.ToString() + " " + strTime).ToString(strDateFormat, System.Globalization.CultureInfo.InvariantCulture);
+                    strResult = System.Convert.ToDateTime(strDATE + " " + strTime).ToString(strDateFormat, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 return strResult;
 
