@@ -201,7 +201,7 @@ namespace NorleLor
         public static DataSet SQL_DataSet(SqlConnectionStringBuilder connectionStringBuilder_SQL, string strStoredProc, SqlParameter[] sqlParams, out Exception exception, int CommandTimeout = 0)
         {
             SqlDataAdapter objSqlDA = null;
-            DataSet objDt = null;
+            DataSet objDs = null;
 
             try
             {
@@ -220,11 +220,11 @@ namespace NorleLor
                         }
                     }
 
-                    objDt = new DataSet();
-                    objSqlDA.Fill(objDt);
+                    objDs = new DataSet();
+                    objSqlDA.Fill(objDs);
                     objSqlDA.SelectCommand.Parameters.Clear();
                     exception = null;
-                    return objDt;
+                    return objDs;
                 }
             }
             catch (Exception ex)
@@ -234,9 +234,9 @@ namespace NorleLor
             }
             finally
             {
-                if (objDt != null)
+                if (objDs != null)
                 {
-                    objDt.Dispose();
+                    objDs.Dispose();
                 }
                 if (objSqlDA != null)
                 {
@@ -258,7 +258,7 @@ namespace NorleLor
             int paramIndex = 0;
             SqlCommand SqlCmdStoreProc = new SqlCommand();
             SqlDataAdapter objSqlDA = null;
-            bool objConFromOut = false;
+            bool blnConFromCaller = false;
             try
             {
                 if (SQLConn == null)
@@ -268,7 +268,7 @@ namespace NorleLor
                 }
                 else
                 {
-                    objConFromOut = true;
+                    blnConFromCaller = true;
                     SqlCon = SQLConn;
                 }
 
@@ -350,7 +350,7 @@ namespace NorleLor
                 {
                     // A connection supplied by the caller stays open for the caller to reuse or
                     // close.
-                    if (!objConFromOut)
+                    if (!blnConFromCaller)
                     {
                         if (SqlCon.State == ConnectionState.Open)
                         {

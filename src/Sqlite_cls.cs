@@ -19,16 +19,16 @@ namespace NorleLor
         /// </summary>
         public static SqliteConnectionStringBuilder Get_Sqlite_ConnectionString(string DataBasePath, string DataBaseName, string DatabasePassword)
         {
-            SqliteConnectionStringBuilder ConnectionString = new SqliteConnectionStringBuilder();
+            SqliteConnectionStringBuilder connectionStringBuilder = new SqliteConnectionStringBuilder();
 
             if (DatabasePassword != string.Empty)
             {
-                ConnectionString.Password = DatabasePassword;
+                connectionStringBuilder.Password = DatabasePassword;
             }
 
-            ConnectionString.DataSource = DataBasePath + "\\" + DataBaseName;
+            connectionStringBuilder.DataSource = DataBasePath + "\\" + DataBaseName;
 
-            return ConnectionString;
+            return connectionStringBuilder;
         }       
 
         /// <summary>
