@@ -256,7 +256,7 @@ namespace NorleLor
             int paramCount = 0;
             int outParamIndex = 0;
             int paramIndex = 0;
-            SqlCommand SqlCmdStoreProc = new SqlCommand();
+            SqlCommand SqlCmdStoreProc = null;
             SqlDataAdapter objSqlDA = null;
             bool blnConFromCaller = false;
             try

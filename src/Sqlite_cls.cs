@@ -247,7 +247,7 @@ namespace NorleLor
         public static long Sqlite_InsertQuery(string strQuery, SqliteParameter[] sqlParams, SqliteConnectionStringBuilder connectionStringBuilder, out Exception exception)
         {
             SqliteConnection SqliteConn = null;
-            SqliteCommand SqliteCmd = new SqliteCommand();
+            SqliteCommand SqliteCmd = null;
             SqliteTransaction SqliteTrans = null;
             long result = 0;
             try
@@ -256,7 +256,7 @@ namespace NorleLor
                 // No separator is added, so strQuery must end with ";". For example, "INSERT ...
                 // VALUES (1);" becomes "INSERT ... VALUES (1);select last_insert_rowid();", and
                 // the id is read on the same connection.
-                strQuery = strQuery + "" + "select last_insert_rowid();";
+                strQuery = strQuery + "select last_insert_rowid();";
                 SqliteConn = new SqliteConnection(connectionStringBuilder.ConnectionString);
                 SqliteConn.Open();
                 SqliteTrans = SqliteConn.BeginTransaction();
@@ -352,7 +352,7 @@ namespace NorleLor
         /// </summary>
         public static long Sqlite_InsertQuery_Trans(string strQuery, SqliteParameter[] sqlParams, SqliteConnection objSqliteConn, out Exception exception)
         {
-            SqliteCommand SqliteCmd = new SqliteCommand();
+            SqliteCommand SqliteCmd = null;
             long result = 0;
             try
             {
@@ -394,7 +394,7 @@ namespace NorleLor
         /// </summary>
         public static int Sqlite_UpdateQuery_Trans(string strQuery, SqliteParameter[] sqlParams, SqliteConnection objSqliteConn, out Exception exception)
         {
-            SqliteCommand SqliteCmd = new SqliteCommand();
+            SqliteCommand SqliteCmd = null;
             try
             {
                 SqliteCmd = objSqliteConn.CreateCommand();
