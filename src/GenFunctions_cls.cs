@@ -80,18 +80,18 @@ namespace NorleLor
 
             if (strValue != null)
             {
-                System.DateTime zdtmCValue = default(System.DateTime);
+                System.DateTime dtmValue = default(System.DateTime);
 
                 try
                 {
-                    zdtmCValue = System.Convert.ToDateTime(strValue);
+                    dtmValue = System.Convert.ToDateTime(strValue);
                 }
                 catch
                 {
-                    zdtmCValue = System.DateTime.Now;
+                    dtmValue = System.DateTime.Now;
                 }
 
-                strDate = zdtmCValue.Year + "-" + MakeString(zdtmCValue.Month.ToString(), 2) + "-" + MakeString(zdtmCValue.Day.ToString(), 2);
+                strDate = dtmValue.Year + "-" + MakeString(dtmValue.Month.ToString(), 2) + "-" + MakeString(dtmValue.Day.ToString(), 2);
             }
             return strDate;
         }
@@ -110,17 +110,17 @@ namespace NorleLor
 
             if (strValue != null)
             {
-                System.DateTime zdtmCValue = default(System.DateTime);
+                System.DateTime dtmValue = default(System.DateTime);
                 try
                 {
-                    zdtmCValue = System.Convert.ToDateTime(strValue);
+                    dtmValue = System.Convert.ToDateTime(strValue);
                 }
                 catch
                 {
-                    zdtmCValue = System.DateTime.Now;
+                    dtmValue = System.DateTime.Now;
                 }
 
-                strDate = zdtmCValue.Year + "-" + MakeString(zdtmCValue.Month.ToString(), 2) + "-" + MakeString(zdtmCValue.Day.ToString(), 2) + " " + MakeString(zdtmCValue.Hour.ToString(), 2) + ":" + MakeString(zdtmCValue.Minute.ToString(), 2) + ":" + MakeString(zdtmCValue.Second.ToString(), 2);
+                strDate = dtmValue.Year + "-" + MakeString(dtmValue.Month.ToString(), 2) + "-" + MakeString(dtmValue.Day.ToString(), 2) + " " + MakeString(dtmValue.Hour.ToString(), 2) + ":" + MakeString(dtmValue.Minute.ToString(), 2) + ":" + MakeString(dtmValue.Second.ToString(), 2);
             }
             return strDate;
         }
@@ -139,18 +139,18 @@ namespace NorleLor
 
             if (strValue != null)
             {
-                System.DateTime zdtmCValue = default(System.DateTime);
+                System.DateTime dtmValue = default(System.DateTime);
 
                 try
                 {
-                    zdtmCValue = System.Convert.ToDateTime(strValue);
+                    dtmValue = System.Convert.ToDateTime(strValue);
                 }
                 catch
                 {
-                    zdtmCValue = System.DateTime.Now;
+                    dtmValue = System.DateTime.Now;
                 }
 
-                strDate = zdtmCValue.Year + "-" + MakeString(zdtmCValue.Month.ToString(), 2) + "-" + MakeString(zdtmCValue.Day.ToString(), 2) + " " + MakeString(zdtmCValue.Hour.ToString(), 2) + ":" + MakeString(zdtmCValue.Minute.ToString(), 2) + ":" + MakeString(zdtmCValue.Second.ToString(), 2) + "." + MakeString(zdtmCValue.Millisecond.ToString(), 3);
+                strDate = dtmValue.Year + "-" + MakeString(dtmValue.Month.ToString(), 2) + "-" + MakeString(dtmValue.Day.ToString(), 2) + " " + MakeString(dtmValue.Hour.ToString(), 2) + ":" + MakeString(dtmValue.Minute.ToString(), 2) + ":" + MakeString(dtmValue.Second.ToString(), 2) + "." + MakeString(dtmValue.Millisecond.ToString(), 3);
             }
             return strDate;
         }
@@ -173,7 +173,7 @@ namespace NorleLor
                     return null;
                 }
 
-                DateTime zdtmCValue = System.Convert.ToDateTime(strValue);
+                DateTime dtmValue = System.Convert.ToDateTime(strValue);
 
                 // Later checks override earlier ones, so a format containing both "/" and " " uses
                 // a space, and a format with none of them keeps "-". The separator only shapes the
@@ -197,12 +197,12 @@ namespace NorleLor
 
                 if (strType == "DT" || strType == "DTT" || strType == "DTS")
                 {
-                    strDATE = zdtmCValue.Year + strSpliter + MakeString(zdtmCValue.Month.ToString(), 2) + strSpliter + MakeString(zdtmCValue.Day.ToString(), 2);
+                    strDATE = dtmValue.Year + strSpliter + MakeString(dtmValue.Month.ToString(), 2) + strSpliter + MakeString(dtmValue.Day.ToString(), 2);
                 }
 
                 if (strType == "TT" || strType == "DTT" || strType == "DTS")
                 {
-                    strTime = MakeString(zdtmCValue.Hour.ToString(), 2) + ":" + MakeString(zdtmCValue.Minute.ToString(), 2) + ":" + MakeString(zdtmCValue.Second.ToString(), 2);
+                    strTime = MakeString(dtmValue.Hour.ToString(), 2) + ":" + MakeString(dtmValue.Minute.ToString(), 2) + ":" + MakeString(dtmValue.Second.ToString(), 2);
                 }
 
                 if (strType == "DTT" || strType == "DT")
